@@ -1,8 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using System.Resources;
-using IDTech.USBDevices;
-using IDTech.CommandObjectModel;
 using Microsoft.Win32.SafeHandles;
 using System.Management;
 using System.Collections;

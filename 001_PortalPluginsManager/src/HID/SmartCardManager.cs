@@ -12,7 +12,6 @@ using System.Numerics;
 
 using PortalPluginsManager.Utils;
 using PortalPluginsManager.Models;
-using IdentPro.Models;
 using System.Net.Configuration;
 using System.Security.Cryptography.X509Certificates;
 

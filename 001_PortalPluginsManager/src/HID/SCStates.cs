@@ -1,0 +1,10 @@
+namespace PortalPluginsManager.HID
+{
+    /// <summary>
+    /// Reader states of SCardGetStatusChange.
+    /// </summary>
+    public enum SCStates
+    {
+        Unaware = 0
+    }
+}

@@ -71,6 +71,9 @@ namespace PortalPluginsManager
         /// </summary>
         private void SupremaCaptureForm_FormClosing(object sender, FormClosingEventArgs e)
         {
+            // With no scanner found there is no capture to abort.
+            if (m_Scanner == null)
+                return;
             UFS_STATUS UFS = m_Scanner.AbortCapturing();
             UFS = m_ScannerManager.Uninit();
             m_Scanner.CaptureEvent -= EnrollEvent;
@@ -557,6 +560,7 @@ namespace PortalPluginsManager
             this.minQualityTrackBar.TabIndex = 28;
             this.minQualityTrackBar.TickFrequency = 5;
             this.minQualityTrackBar.Value = 80;
+            this.minQualityTrackBar.Scroll += new System.EventHandler(this.minQualityTrackBar_Scroll);
             // 
             // requiredQuality
             // 

@@ -1,8 +1,12 @@
 #!/bin/sh
-# Starts the Portal Plugins Manager (built by build.sh) under Xvfb, with the tag reader stand-in on
-# COM3 answering the codes MDE_LOW_TAG and MDE_HIGH_TAG. Run it with DISPLAY set to use that display.
+# Starts the Portal Plugins Manager (built by build.sh) with the tag reader stand-in on COM3
+# answering the codes MDE_LOW_TAG and MDE_HIGH_TAG. Without DISPLAY it runs on its own Xvfb
+# display, with a system tray (trayer) to hold its icon.
 set -e
-[ -n "$DISPLAY" ] || exec xvfb-run -a "$0" "$@"
+if [ -z "$DISPLAY" ]; then
+    PPM_OWN_DISPLAY=1 exec xvfb-run -a -s "-screen 0 1280x1024x24" "$0" "$@"
+fi
+[ -z "$PPM_OWN_DISPLAY" ] || ! command -v trayer >/dev/null || trayer --edge top --align right --widthtype request --height 24 &
 root="$(cd "$(dirname "$0")" && pwd)"
 cd "$root/001_PortalPluginsManager/bin/Debug/net48"
 export MONO_CONFIG="$PWD/mono.config" USERPROFILE="${USERPROFILE:-$HOME}"

@@ -11,8 +11,6 @@ namespace Suprema
     public enum UFS_STATUS
     {
         UFS_OK = 0,
-        UFS_ERROR = -1,
-        UFS_ERR_NO_LICENSE = -101,
         UFS_ERR_CAPTURE_RUNNING = -211,
         UFS_ERR_NOT_GOOD_IMAGE = -314
     }

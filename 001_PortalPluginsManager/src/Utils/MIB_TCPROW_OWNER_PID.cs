@@ -12,9 +12,12 @@ namespace PortalPluginsManager.Utils
         public uint dwRemotePort;
         public uint dwOwningPid;
 
+        /// <summary>
+        /// The table holds the port in network byte order in the low 16 bits.
+        /// </summary>
         public int LocalPort
         {
-            get { return Winsock.ToHostPort(dwLocalPort); }
+            get { return (int)(((dwLocalPort & 0xFF) << 8) | ((dwLocalPort >> 8) & 0xFF)); }
         }
 
         public uint ProcessId

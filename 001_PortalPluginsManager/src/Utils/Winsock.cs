@@ -41,12 +41,5 @@ namespace PortalPluginsManager.Utils
             return rows;
         }
 
-        /// <summary>
-        /// A port as the table holds it: network byte order in the low 16 bits.
-        /// </summary>
-        internal static int ToHostPort(uint port)
-        {
-            return (int)(((port & 0xFF) << 8) | ((port >> 8) & 0xFF));
-        }
     }
 }

@@ -40,6 +40,5 @@ namespace PortalPluginsManager.Utils
             }
             return rows;
         }
-
     }
 }

@@ -1,5 +1,9 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace PortalPluginsManager.Tests
@@ -29,6 +33,35 @@ namespace PortalPluginsManager.Tests
         private static void LiftFinger(string scanner)
         {
             File.Delete(Path.Combine(ProgramFixture.ProgramFolder, scanner, "finger.bin"));
+        }
+
+        [Fact]
+        public void ASecondStartNamesTheProcessHoldingThePorts()
+        {
+            using (Process second = program.Start("mono", "PortalPluginsManager.exe", true))
+            {
+                try
+                {
+                    Task<string> log = Task.Run(() =>
+                    {
+                        string text = "", line;
+                        while ((line = second.StandardOutput.ReadLine()) != null && !line.Contains("will now close"))
+                            text += line + "\n";
+                        return text;
+                    });
+                    Assert.True(log.Wait(TimeSpan.FromSeconds(60)));
+                    string holder = "' (Process ID: " + program.ProcessId + ")!";
+                    Assert.Matches("Port " + program.WsPort + " is already in use by '[^']+" + Regex.Escape(holder) + "\n" +
+                        "Port " + program.WssPort + " is already in use by '[^']+" + Regex.Escape(holder), log.Result);
+                }
+                finally
+                {
+                    if (!second.HasExited)
+                        second.Kill();
+                }
+            }
+            // The first instance goes on serving.
+            Assert.Equal("{\"enrollType\":\"morpho\",\"validatePlugin\":\"valid\"}", program.Send("{enrollType:'morpho', validatePlugin:'true'}"));
         }
 
         [Fact]

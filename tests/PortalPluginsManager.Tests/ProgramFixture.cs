@@ -25,30 +25,36 @@ namespace PortalPluginsManager.Tests
 
         private readonly Process program;
         private readonly Process tagReader;
-        private readonly int wsPort;
-        private readonly int wssPort;
+        public readonly int WsPort;
+        public readonly int WssPort;
 
         public ProgramFixture()
         {
             Configuration config = ConfigurationManager.OpenExeConfiguration(Path.Combine(ProgramFolder, "PortalPluginsManager.exe"));
-            wsPort = int.Parse(config.AppSettings.Settings["PluginManagerWSPort"].Value);
-            wssPort = int.Parse(config.AppSettings.Settings["PluginManagerWSSPort"].Value);
-            if (Listening(wsPort) || Listening(wssPort))
+            WsPort = int.Parse(config.AppSettings.Settings["PluginManagerWSPort"].Value);
+            WssPort = int.Parse(config.AppSettings.Settings["PluginManagerWSSPort"].Value);
+            if (Listening(WsPort) || Listening(WssPort))
                 throw new InvalidOperationException("The program's ports are taken: stop the running Portal Plugins Manager first.");
 
             UserProfile = Path.Combine(Path.GetTempPath(), "ppm-tests-" + Process.GetCurrentProcess().Id);
             Directory.CreateDirectory(UserProfile);
             tagReader = Start("socat", "PTY,link=COM3,raw,echo=0 EXEC:\"mono " + Path.Combine(Root, "stubs", "TagReader", "bin", "Debug", "net48", "TagReader.exe") + " " + LowTag + " " + HighTag + "\"");
             program = Start("mono", "PortalPluginsManager.exe");
-            for (int i = 0; i < 120 && !(Listening(wsPort) && Listening(wssPort)); i++)
+            for (int i = 0; i < 120 && !(Listening(WsPort) && Listening(WssPort)); i++)
                 Thread.Sleep(250);
         }
 
         public string UserProfile { get; private set; }
 
-        private Process Start(string fileName, string arguments)
+        public int ProcessId
+        {
+            get { return program.Id; }
+        }
+
+        public Process Start(string fileName, string arguments, bool redirectOutput = false)
         {
             ProcessStartInfo start = new ProcessStartInfo(fileName, arguments);
+            start.RedirectStandardOutput = redirectOutput;
             start.WorkingDirectory = ProgramFolder;
             start.UseShellExecute = false;
             start.EnvironmentVariables["MONO_CONFIG"] = Path.Combine(ProgramFolder, "mono.config");
@@ -79,7 +85,7 @@ namespace PortalPluginsManager.Tests
         /// </summary>
         public string Send(string message, bool secure = false)
         {
-            using (TcpClient client = new TcpClient("127.0.0.1", secure ? wssPort : wsPort))
+            using (TcpClient client = new TcpClient("127.0.0.1", secure ? WssPort : WsPort))
             {
                 Stream stream = client.GetStream();
                 if (secure)

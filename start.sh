@@ -10,6 +10,9 @@ fi
 root="$(cd "$(dirname "$0")" && pwd)"
 cd "$root/001_PortalPluginsManager/bin/Debug/net48"
 export MONO_CONFIG="$PWD/mono.config" USERPROFILE="${USERPROFILE:-$HOME}"
-socat PTY,link=COM3,raw,echo=0 EXEC:"mono $root/stubs/TagReader/bin/Debug/net48/TagReader.exe ${MDE_LOW_TAG:-1234567} ${MDE_HIGH_TAG:-987654321}" &
-trap 'kill $! 2>/dev/null' EXIT
+# A second start leaves the first one's tag reader alone.
+if [ ! -e COM3 ]; then
+    socat PTY,link=COM3,raw,echo=0 EXEC:"mono $root/stubs/TagReader/bin/Debug/net48/TagReader.exe ${MDE_LOW_TAG:-1234567} ${MDE_HIGH_TAG:-987654321}" &
+    trap 'kill $! 2>/dev/null' EXIT
+fi
 LD_PRELOAD="$PWD/libttyshim.so" mono PortalPluginsManager.exe

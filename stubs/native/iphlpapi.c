@@ -73,7 +73,7 @@ unsigned int GetExtendedTcpTable(void *pTcpTable, unsigned int *pdwSize, int bOr
         row.dwState = state < sizeof states / sizeof *states ? states[state] : 0;
         row.dwLocalPort = htons(localPort);
         row.dwRemotePort = htons(remotePort);
-        row.dwOwningPid = owner(inode);
+        row.dwOwningPid = inode; /* the owner once the size is known to fit */
         rows = realloc(rows, (count + 1) * sizeof row);
         rows[count++] = row;
     }
@@ -86,6 +86,8 @@ unsigned int GetExtendedTcpTable(void *pTcpTable, unsigned int *pdwSize, int bOr
         free(rows);
         return ERROR_INSUFFICIENT_BUFFER;
     }
+    for (unsigned int i = 0; i < count; i++)
+        rows[i].dwOwningPid = owner(rows[i].dwOwningPid);
     if (bOrder)
         qsort(rows, count, sizeof row, compare);
     memcpy(pTcpTable, &count, sizeof count);

@@ -54,11 +54,14 @@ namespace Suprema
                 {
                     while (capturing && DateTime.Now < end)
                     {
+                        // Each frame, the first too, takes 500 ms to come from the sensor.
+                        Thread.Sleep(500);
+                        if (!capturing)
+                            break;
                         UFScannerCaptureEventHandler handler = CaptureEvent;
                         UFScannerCaptureEventArgs args = new UFScannerCaptureEventArgs { FingerOn = File.Exists(UFScannerManager.FingerFile), ImageFrame = new Bitmap(160, 200) };
                         if (handler != null && handler(this, args) == 0)
                             break;
-                        Thread.Sleep(500);
                     }
                 }
                 catch (Exception)

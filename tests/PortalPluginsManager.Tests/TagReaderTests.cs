@@ -70,6 +70,12 @@ namespace PortalPluginsManager.Tests
                 Assert.False(Find<CheckBox>(form, "checkBoxLowTagFreq").Checked);
                 Assert.True(Find<CheckBox>(form, "checkBoxHighTagFreq").Checked);
             }
+
+            // A saved index past the six formats is reset to untruncated.
+            string file = Path.Combine(profile, "settings.tagreader.settings.xml");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<truncation>3<", "<truncation>6<"));
+            using (ConfigForm form = new ConfigForm("settings"))
+                Assert.Equal(0, Find<ComboBox>(form, "comboBoxTruncationFormat").SelectedIndex);
         }
 
         [Fact]

@@ -403,7 +403,7 @@ namespace  SerialCommDll
             this.readSettings();
 
             int i = this.selectedTruncationFormatIndex;
-            if ((i < 0) || (i < 1))
+            if ((i < 0) || (i >= this.comboBoxTruncationFormat.Items.Count))
             {
                 this.selectedTruncationFormatIndex = 0;
                 this.writeSettings();

@@ -12,6 +12,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
@@ -22,7 +23,6 @@ namespace PortalPluginsManager
     internal class ProcessIcon : IDisposable
     {
         private NotifyIcon ni;
-        private static string response = "";
 
         private System.Timers.Timer icontimer;
 
@@ -130,10 +130,11 @@ namespace PortalPluginsManager
             string[] msgarry = message.Split(parens, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < msgarry.Count<string>(); i++)
             {
-                string[] msgarry2 = msgarry[i].Split(commachar, StringSplitOptions.None);
+                // A comma or colon inside a quoted value belongs to the value.
+                string[] msgarry2 = Regex.Split(msgarry[i], ",(?=(?:[^'\"]|'[^']*'|\"[^\"]*\")*$)");
                 for (int j = 0; j < msgarry2.Count<string>(); j++)
                 {
-                    string[] msgarry3 = msgarry2[j].Split(colonchar, StringSplitOptions.None);
+                    string[] msgarry3 = msgarry2[j].Split(colonchar, 2, StringSplitOptions.None);
                     for (int n = 0; n < msgarry3.Count<string>(); n++)
                     {
                         if ((msgarry3[n].TrimStart(new char[0])).StartsWith("'"))
@@ -258,13 +259,15 @@ namespace PortalPluginsManager
                 {
                     socket.OnOpen = () =>
                     {
-                        allSockets.Add(socket);
+                        lock (allSockets)
+                            allSockets.Add(socket);
                     };
                     socket.OnClose = () =>
                     {
                         try
                         {
-                            allSockets.Remove(socket);
+                            lock (allSockets)
+                                allSockets.Remove(socket);
                         }
                         catch (Exception e)
                         {
@@ -280,7 +283,7 @@ namespace PortalPluginsManager
 
                         if (msg == "mde" || msg == "morpho" || msg == "nitgen" || msg == "suprema" || msg == "print" || msg == "omnikey")
                         {
-                            response = "";
+                            string response = "";
                             timeout = getTimeout(msg);
                             Console.WriteLine("timeout for " + msg + " set to " + timeout.ToString());
                             CancellationTokenSource tokenSource = new CancellationTokenSource(TimeSpan.FromMinutes(timeout));
@@ -288,11 +291,11 @@ namespace PortalPluginsManager
                             Task MasterTask = new Task(() =>
                             {
                                 response = Parse_Message(messageJson);
-                                if (token.IsCancellationRequested)
+                                if (token.IsCancellationRequested || response == "")
                                 {
                                     if (response == "")
                                     {
-                                        PluginHelpers.LogException("Portal Plugins", "Error, response was empty as task timed out and nothing was available at the time to return.", EventLogEntryType.Information);
+                                        PluginHelpers.LogException("Portal Plugins", "Error, response was empty as the job failed or timed out and nothing was available at the time to return.", EventLogEntryType.Information);
                                         socket.Send("{\"enrollType\":\"" + msg + "\",\"validatePlugin\":\"notvalid\"}");
                                     }
                                     else
@@ -300,6 +303,7 @@ namespace PortalPluginsManager
                                         PluginHelpers.LogException("Portal Plugins", "Task was cancelled normally, returning response to the client: " + response, EventLogEntryType.Information);
                                         socket.Send(response);
                                     }
+                                    tokenSource.Cancel();
                                 }
 
                                 while (!token.IsCancellationRequested)
@@ -326,13 +330,15 @@ namespace PortalPluginsManager
                 {
                     socket.OnOpen = () =>
                     {
-                        allSockets.Add(socket);
+                        lock (allSockets)
+                            allSockets.Add(socket);
                     };
                     socket.OnClose = () =>
                     {
                         try
                         {
-                            allSockets.Remove(socket);
+                            lock (allSockets)
+                                allSockets.Remove(socket);
                         }
                         catch (Exception e)
                         {
@@ -348,7 +354,7 @@ namespace PortalPluginsManager
 
                         if (msg == "mde" || msg == "morpho" || msg == "nitgen" || msg == "suprema" || msg == "print" || msg == "omnikey")
                         {
-                            response = "";
+                            string response = "";
                             timeout = getTimeout(msg);
                             Console.WriteLine("timeout for " + msg + " set to " + timeout.ToString());
                             CancellationTokenSource tokenSource = new CancellationTokenSource(TimeSpan.FromMinutes(timeout));
@@ -356,11 +362,11 @@ namespace PortalPluginsManager
                             Task MasterTask = new Task(() =>
                             {
                                 response = Parse_Message(messageJson);
-                                if (token.IsCancellationRequested)
+                                if (token.IsCancellationRequested || response == "")
                                 {
                                     if (response == "")
                                     {
-                                        PluginHelpers.LogException("Portal Plugins", "Error, response was empty as task timed out and nothing was available at the time to return.", EventLogEntryType.Information);
+                                        PluginHelpers.LogException("Portal Plugins", "Error, response was empty as the job failed or timed out and nothing was available at the time to return.", EventLogEntryType.Information);
                                         socket.Send("{\"enrollType\":\"" + msg + "\",\"validatePlugin\":\"notvalid\"}");
                                     }
                                     else
@@ -368,6 +374,7 @@ namespace PortalPluginsManager
                                         PluginHelpers.LogException("Portal Plugins", "Task was cancelled normally, returning response to the client: " + response, EventLogEntryType.Information);
                                         socket.Send(response);
                                     }
+                                    tokenSource.Cancel();
                                 }
 
                                 while(!token.IsCancellationRequested)

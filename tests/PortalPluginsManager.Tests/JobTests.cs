@@ -79,6 +79,13 @@ namespace PortalPluginsManager.Tests
             Assert.Equal("{\"enrollType\":\"suprema\",\"validatePlugin\":\"valid\"}", program.Send("{ 'enrollType' : 'suprema' , validatePlugin:\"true\" }"));
             // Without validatePlugin the message is a command; nitgen has no capture code.
             Assert.Equal("{\"enrollType\":\"nitgen\",\"validatePlugin\":\"notvalid\"}", program.Send("{enrollType:'nitgen'}"));
+            // A quoted value keeps its colons and commas.
+            Assert.Equal("{\"enrollType\":\"print\",\"masterId\":\"12:30, B\",\"tagCode\":\"\",\"tagType\":\"\",\"printType\":\"CANCEL_JOB\",\"status\":\"SUCCESS\"}",
+                program.Send("{enrollType:'print', printType:'CANCEL_JOB', masterId:'12:30, B'}"));
+            // A job that fails is answered at once as one that gave nothing.
+            Task<string> failed = Task.Run(() => program.Send("{enrollType:'morpho', formatType:'NO_SUCH_FORMAT'}"));
+            Assert.True(failed.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal("{\"enrollType\":\"morpho\",\"validatePlugin\":\"notvalid\"}", failed.Result);
         }
 
         [Fact]

@@ -44,6 +44,22 @@ namespace PortalPluginsManager.Tests
         }
 
         [Fact]
+        public void SecureCommandsCarryTheirWrappedLengthAndBadRepliesAreRefused()
+        {
+            SecureChannel channel = new SecureChannel();
+            byte[] buffer = new byte[300];
+            int length = buffer.Length;
+            // FF 70 07 6B, the length, ten data bytes and 00 make 16 bytes: padded to 32, plus the MAC.
+            Assert.True(channel.EncodeSecure("00112233445566778899", buffer, ref length));
+            Assert.Equal(48, buffer[4]);
+            Assert.Equal(5 + 48 + 1, length);
+
+            // A PACS reply too short for a MAC, or not a whole number of blocks, is no PACS data.
+            Assert.False(channel.GetPacsResponse(new byte[10], 10, buffer, ref length));
+            Assert.False(channel.GetPacsResponse(new byte[30], 30, buffer, ref length));
+        }
+
+        [Fact]
         public void PacsBytesAreShiftedAndReadAsNumbers()
         {
             Assert.Equal(new byte[] { 0x01, 0x23 }, HexEncoding.ShiftByteArrayRight(new byte[] { 0x12, 0x34 }, 4));

@@ -75,9 +75,11 @@ namespace PortalPluginsManager.HID
                 HidUtils.DebugPrintBuffer(receiveBuffer, receiveBufferLen, "[PRES]   ");
                 
             }
+            else
+            {
+                return false;
+            }
 
-            // Returns true even if decoding fails; callers then read the status word from whatever
-            // receiveBuffer holds.
             return true;
 
         } //end SecureTransceive

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Security.Cryptography;
 using System.Resources;
 using Microsoft.Win32.SafeHandles;
@@ -19,7 +20,8 @@ namespace PortalPluginsManager.HID
         #region cryptographic parameters
         private byte secureChannelKeyReference = 0x80;
         private byte secureChannel_ID = 0x00;
-        private byte[] masterKey = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+        // The reader's secure channel master key is the site's own, kept in the settings (hex).
+        private byte[] masterKey = HexEncoding.stringToBytes(ConfigurationManager.AppSettings["OMNIKEY_MASTER_KEY"] ?? "");
         private byte[] serverUID = new byte[8];
         private byte serverUIDLen = 8;
         private byte[] SCBK = new byte[16];
@@ -179,12 +181,20 @@ namespace PortalPluginsManager.HID
         }
         public bool GetPacsResponse(byte[] inBuffer, int inBufferLen, byte[] outBuffer, ref int outBufferLen)
         {
-            // Same two-byte skip as DecodeSecure, with no minimum length check before the copy.
+            // Same two-byte skip and checks as DecodeSecure.
+            if (inBufferLen < 18)
+            {
+                return false;
+            }
             int newBufferLen = inBufferLen - 2;
             int offset = 2;
             byte[] newBuffer = new byte[newBufferLen];
             Array.ConstrainedCopy(inBuffer, offset, newBuffer, 0, newBufferLen);
             byte[] ret = Unwrap(newBuffer);
+            if (ret == null)
+            {
+                return false;
+            }
             outBufferLen = ret.Length;
             Array.Copy(ret, outBuffer, outBufferLen);
             return true;
@@ -546,8 +556,9 @@ namespace PortalPluginsManager.HID
 
             string full = dataEntireCommand + valueHeader2 + valueHeader3 + valueHeader4 + dataLengthByte + DATA + encodingPrefix;
             byte[] bArray = HexEncoding.stringToBytes(full);
-            int actualLen = (bArray.Length >> 4) * 16;
-            if (bArray.Length % 16 != 0)
+            // Pad always adds the 0x80 marker, so a whole number of blocks grows by one block.
+            int actualLen = ((bArray.Length + 1) >> 4) * 16;
+            if ((bArray.Length + 1) % 16 != 0)
             {
                 actualLen += 16;
             }
@@ -578,6 +589,10 @@ namespace PortalPluginsManager.HID
             Array.ConstrainedCopy(inBuffer, offset, newBuffer, 0, newBufferLen);
 
             byte[] ret = Unwrap(newBuffer);
+            if (ret == null)
+            {
+                return false;
+            }
             outBufferLen = ret.Length;
             Array.Copy(ret, outBuffer, outBufferLen);
             return true;

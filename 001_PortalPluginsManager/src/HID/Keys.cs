@@ -22,10 +22,10 @@ namespace PortalPluginsManager.HID
             // ProcessStringLengths fills in the LL and TT length placeholders in the template.
             HidUtils.ProcessStringLengths(ref commandKeyStr);
 
-            General.SecureTransceive(hsc, rdr, commandKeyStr, receiveBuffer, ref receiveBufferLen, false);
+            bool transceiveStatus = General.SecureTransceive(hsc, rdr, commandKeyStr, receiveBuffer, ref receiveBufferLen, false);
 
-            // Always reports success; the transceive result and the status word are never checked.
-            return true;
+            // The reader's reply must end with the status word 9000.
+            return transceiveStatus == true && receiveBufferLen >= 2 && receiveBuffer[receiveBufferLen - 2] == 0x90 && receiveBuffer[receiveBufferLen - 1] == 0x00;
         }
         public static bool LoadNewReaderKey_PCSC(SecureChannel hsc, SmartCardManager rdr, string keyValue, string keyLoc)
         {
@@ -37,7 +37,7 @@ namespace PortalPluginsManager.HID
             // The reply ends with two status words: the outer one from the secure layer and the
             // inner one from the command. Both must be 9000.
             int sw1 = (int)receiveBuffer[receiveBufferLen - 2] * 256 + (int)receiveBuffer[receiveBufferLen - 1];
-            int sw2 = (int)receiveBuffer[receiveBufferLen - 4] * 256 + (int)receiveBuffer[receiveBufferLen - 3];
+            int sw2 = receiveBufferLen < 4 ? 0 : (int)receiveBuffer[receiveBufferLen - 4] * 256 + (int)receiveBuffer[receiveBufferLen - 3];
 
             if (sw1 == 0x9000 && sw2 == 0x9000 && transceiveStatus == true)
             {

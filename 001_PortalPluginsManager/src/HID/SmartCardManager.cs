@@ -201,7 +201,7 @@ namespace PortalPluginsManager.HID
             }
 
             // Return the results
-            return true;
+            return n == (uint)SCStatusCodes.SCARD_S_SUCCESS;
         }
 
         public void ReleaseContext()
@@ -370,6 +370,10 @@ namespace PortalPluginsManager.HID
             uint i, n;
             uint cBytetr = (uint)aByteAttr.Length;
             uint err = WinSCard.SCardStatus(m_hCard, aReaderName, ref cByte, out i, out n, aByteAttr, ref cBytetr);
+            if (err != (uint)SCStatusCodes.SCARD_S_SUCCESS)
+            {
+                throw new InvalidOperationException("Card status failed: 0x" + err.ToString("X8"));
+            }
 
             // Set the reader state, and convert the return byte array to a .NET byte[] 
             eState = (SCardReaderState)i;
@@ -437,9 +441,8 @@ namespace PortalPluginsManager.HID
 
             if (rv == 0)
             {
-                // Because of the "or", either status byte alone on its own is enough to pass this
-                // check.
-                if (RecvBuff[RecvBuffLen - 2] == 0x90 || RecvBuff[RecvBuffLen - 1] == 0x00)
+                // Both status bytes must read 90 00.
+                if (RecvBuff[RecvBuffLen - 2] == 0x90 && RecvBuff[RecvBuffLen - 1] == 0x00)
                 {
                     SERNUM = HexEncoding.ByteArrayToString(RecvBuff);
 
@@ -494,7 +497,7 @@ namespace PortalPluginsManager.HID
 
             if (rv == 0)
             {
-                if (RecvBuff[RecvBuffLen - 2] == 0x90 || RecvBuff[RecvBuffLen - 1] == 0x00)
+                if (RecvBuff[RecvBuffLen - 2] == 0x90 && RecvBuff[RecvBuffLen - 1] == 0x00)
                 {
                     SERNUM = HexEncoding.ByteArrayToString(RecvBuff);
 
@@ -544,7 +547,7 @@ namespace PortalPluginsManager.HID
 
             if (rv == 0)
             {
-                if (RecvBuff[RecvBuffLen - 2] == 0x90 || RecvBuff[RecvBuffLen - 1] == 0x00)
+                if (RecvBuff[RecvBuffLen - 2] == 0x90 && RecvBuff[RecvBuffLen - 1] == 0x00)
                 {
                     SERNUM = HexEncoding.ByteArrayToString(RecvBuff);
 
@@ -915,7 +918,8 @@ namespace PortalPluginsManager.HID
                 // excluded from what is handed back to the secure channel for unwrapping.
                 apduLen = receiveBufferLen - 2;
                 receiveBufferLen = receiveBuffer.Length;
-                hsc.GetPacsResponse(apdu, apduLen, receiveBuffer, ref receiveBufferLen);
+                if (!hsc.GetPacsResponse(apdu, apduLen, receiveBuffer, ref receiveBufferLen))
+                    break;
                 PortalPluginsManager.Utils.HidUtils.DebugPrintBuffer(receiveBuffer, receiveBufferLen, DateTime.Now.ToString() + " - [PACS]   ");
 
                 pacsdata = HexEncoding.BytesToHexString(receiveBuffer, 0, receiveBufferLen);
@@ -923,9 +927,9 @@ namespace PortalPluginsManager.HID
             }
 
             
-            // pacsdata is hex text with two characters per byte, so fewer than five characters
-            // means the unwrapped response is too short for the header and status word read below.
-            if (pacsdata.Length < (3 + 2))
+            // pacsdata is hex text with two characters per byte, so fewer than five bytes means the
+            // unwrapped response is too short for the header and status word read below.
+            if (pacsdata.Length < (3 + 2) * 2)
             {
                 //Error
                 response.CID_FC = "";
@@ -1171,7 +1175,7 @@ namespace PortalPluginsManager.HID
             byte[] RecvBuff = new byte[255];
 
             // This APDU is sent through SCardTransmit like a card command. Success is read from
-            // the status word, with the same "or" check as the UID readers.
+            // the status word, with the same 90 00 check as the UID readers.
             SendBuff[0] = 0xFF;
             SendBuff[1] = 0x68;
             SendBuff[2] = 0x00;
@@ -1192,7 +1196,7 @@ namespace PortalPluginsManager.HID
             uint rv = WinSCard.SCardTransmit(m_hCard, pioSendRequest, SendBuff, SendBuffLen, recvOut, RecvBuff, ref RecvBuffLen);
             if (rv == 0)
             {
-                if (RecvBuff[RecvBuffLen - 2] == 0x90 || RecvBuff[RecvBuffLen - 1] == 0x00)
+                if (RecvBuff[RecvBuffLen - 2] == 0x90 && RecvBuff[RecvBuffLen - 1] == 0x00)
                 {
                     success = true;
                 }
@@ -1224,9 +1228,7 @@ namespace PortalPluginsManager.HID
         {
             // Try to Release the Reader:
             Console.WriteLine("Disconnecting card..");
-            // After this disconnect, m_hCard is not cleared and m_fIsConnected stays true, so a
-            // later Connect throws until Disconnect runs. The SCardState call below uses the same
-            // handle, and its result is only logged.
+            // The SCardState call below uses the released handle, and its result is only logged.
             uint result = WinSCard.SCardDisconnect(m_hCard, (uint)WinSCard.SCARD_RESET_CARD);
             Console.WriteLine("Card disconnected: {0}", result);
 
@@ -1240,6 +1242,10 @@ namespace PortalPluginsManager.HID
 
             PortalPluginsManager.Utils.HidUtils.DebugPrintBuffer(pbAtr, pbLen, "Card found: ATR:" + scRet);
 
+            // Update state - we are no longer connected
+            m_hCard = IntPtr.Zero;
+            m_dwActiveProtocol = 0;
+            m_fIsConnected = false;
 
             // This always returns true, whatever the disconnect or state results were.
             return true;

@@ -80,6 +80,8 @@ namespace PortalPluginsManager.HID
             // With reconnect false, an existing connection is reused. Because DisconnectCard
             // clears the flag, a reset still reconnects.
             if (reconnect == false && readerConnected == true) { return true; }
+            // A reconnect releases the card that is connected first.
+            if (readerConnected == true) { DisconnectCard(); }
 
             retval = WinSCard.SCardConnect(hContext, readerName, 
                                                                 2, 
@@ -166,6 +168,7 @@ namespace PortalPluginsManager.HID
             if (!ConnectShare(false))
             {
                 Console.WriteLine("ERROR: SAM not connected");
+                return false;
             }
             else
             {

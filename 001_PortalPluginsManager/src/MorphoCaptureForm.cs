@@ -27,7 +27,7 @@ namespace PortalPluginsManager
         private const UInt32 SWP_NOMOVE = 0x0002;
         private const UInt32 SWP_SHOWWINDOW = 0x0040;
 
-        [DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("user32.dll")]
         public static extern void SwitchToThisWindow(IntPtr hWnd, bool turnon);
 
         [DllImport("user32.dll")]

@@ -176,16 +176,21 @@ namespace PortalPluginsManager
                 stoptimer.Dispose();
                 stoptimer = null;
             }
-            Close();
+            // The timers call this from a thread-pool thread; the form closes on its own thread.
+            if (InvokeRequired)
+                BeginInvoke((MethodInvoker)Close);
+            else
+                Close();
         }
 
         private void SetActualQuality(int quality)
         {
             if (actualQuality.InvokeRequired)
             {
-                // Invoke blocks the capture thread until the UI thread has set the value.
+                // BeginInvoke does not wait for the UI thread, which may be waiting in FormClosing
+                // for the capture to stop.
                 SetActualQualityCallback callBack = SetActualQuality;
-                Invoke(callBack, new object[] { quality });
+                BeginInvoke(callBack, new object[] { quality });
             }
             else
             {
@@ -198,7 +203,7 @@ namespace PortalPluginsManager
             if (statusLabel.InvokeRequired)
             {
                 SetStatusLabelMessageCallback callBack = SetStatusLabelMessage;
-                Invoke(callBack, new object[] { message });
+                BeginInvoke(callBack, new object[] { message });
             }
             else
             {
@@ -364,7 +369,7 @@ namespace PortalPluginsManager
             bringToFront("Suprema Finger Capture");
         }
 
-        [DllImport("user32.dll", EntryPoint = "SwitchToThisWindow", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("user32.dll", EntryPoint = "SwitchToThisWindow")]
         public static extern void SwitchToThisWindow(IntPtr hWnd, bool turnon);
 
         [DllImport("user32.dll", EntryPoint = "SetWindowPos")]
@@ -455,8 +460,13 @@ namespace PortalPluginsManager
                             SupremaTemplate = ":data=" + ByteArrayToString(m_EnrollTemplate_input[0]) + ":formatType=" + nTemplateTypeFull + ":templateQuality=" + ImageQuality.ToString() + ";";
 
                             SetStatusLabelMessage("✓ Capture success, please remove fingerprint.");
-                            timer.Enabled = true;
-                            timer.Start();
+                            // The stop timer may have closed the form and released this timer.
+                            Timer closeTimer = timer;
+                            if (closeTimer != null)
+                            {
+                                closeTimer.Enabled = true;
+                                closeTimer.Start();
+                            }
 
                             return 0;
                         }

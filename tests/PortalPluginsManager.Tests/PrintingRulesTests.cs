@@ -1,4 +1,8 @@
+using System;
 using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using PortalPluginsManager.Printing;
 using Xunit;
 
@@ -42,6 +46,22 @@ namespace PortalPluginsManager.Tests
             tries = 0;
             Assert.True(FargoPrinter.RetryUntil(() => ++tries == 2, true, 10));
             Assert.Equal(2, tries);
+        }
+
+        [Fact]
+        public void AReceiveWithoutTimeoutEndsWhenThePeerCloses()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (TcpClient client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                listener.AcceptTcpClient().Close();
+                Task receive = Task.Run(() => SocketHelper.Receive(client.Client, new byte[16], 0, 16, 0));
+                Assert.True(((IAsyncResult)receive).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(10)));
+                Assert.Equal("Connection closed.", receive.Exception.InnerException.Message);
+            }
+            listener.Stop();
         }
     }
 }

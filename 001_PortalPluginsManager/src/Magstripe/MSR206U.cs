@@ -197,8 +197,8 @@ namespace PortalPluginsManager.Magstripe
 
         /// <summary>
         /// Ignores msg and reads the live stream instead; braces and spaces are stripped so only
-        /// hex digits remain. For "{1B 30}" the result is "30". Throws if fewer than two characters
-        /// remain.
+        /// hex digits remain. For "{1B 30}" the result is "30". A status follows an escape, so a
+        /// stream that does not end with one (card data still arriving) gives "".
         /// </summary>
         private String parseDataResponse(String msg)
         {
@@ -208,6 +208,10 @@ namespace PortalPluginsManager.Magstripe
             parsedData = parsedData.Replace("{", "").Replace("}", "").Replace(" ", "");
 
             int length = parsedData.Length;
+            if (length < 4 || parsedData.Substring(length - 4, 2) != CONTROL_ESCAPE)
+            {
+                return "";
+            }
             parsedData = parsedData.Substring(length - 2, 2);
 
             return parsedData;
@@ -516,6 +520,16 @@ namespace PortalPluginsManager.Magstripe
                 tracks[0] = "Failed, not all track data was returned, possibly a com port error.";
 
                 MagAPIState = MagStripeStatus.magStripeStatus.Error;
+
+                // Leave read mode and close the port, as a read that ends normally does.
+                try
+                {
+                    comm.WriteData(CONTROL_ESCAPE + RESET_DEVICE);
+                }
+                catch
+                {
+                }
+                comm.ClosePort();
             }
 
             return tracks;
@@ -758,6 +772,14 @@ namespace PortalPluginsManager.Magstripe
                         if (status == "48" || status == OPERATION_SUCCESS)
                         {
                             message = "H";
+
+                            MagAPIState = MagStripeStatus.magStripeStatus.WaitingForCommand;
+
+                            time = 0;
+                        }
+                        else if (status == "4C")
+                        {
+                            message = "L";
 
                             MagAPIState = MagStripeStatus.magStripeStatus.WaitingForCommand;
 

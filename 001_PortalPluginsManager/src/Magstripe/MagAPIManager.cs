@@ -606,7 +606,7 @@ namespace PortalPluginsManager.Magstripe
                     retVal = "Setting Coercivity";
                     break;
                 case magStripeStatus.SettingLoCo:
-                    retVal = "Setting High Coercivity";
+                    retVal = "Setting Low Coercivity";
                     break;
                 case magStripeStatus.WaitingForCommand:
                     retVal = "Success";

@@ -22,7 +22,8 @@ namespace PortalPluginsManager.Printing
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Printer");
             string prtPort = "";
 
-            foreach (ManagementObject printer in searcher.Get())
+            ManagementObjectCollection printers = searcher.Get();
+            foreach (ManagementObject printer in printers)
             {
                 prtPort = printer["Name"].ToString().ToLower();
                 if (prtPort.ToLower().Equals(printerNm.ToLower()))
@@ -43,6 +44,8 @@ namespace PortalPluginsManager.Printing
                     }
                 }
             }
+            printers.Dispose();
+            searcher.Dispose();
             return pluggedIn;
         }
         
@@ -68,6 +71,8 @@ namespace PortalPluginsManager.Printing
                 // Only the first match is used, since printer names are unique in Win32_Printer.
                 break;
             }
+            oCollection.Dispose();
+            oSearcher.Dispose();
             // return the driver name
             return strReturn;
         }

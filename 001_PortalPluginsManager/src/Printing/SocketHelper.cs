@@ -65,11 +65,15 @@ namespace PortalPluginsManager.Printing
                 {
                     startTickCount += socket.Receive(buffer, offset + startTickCount, size - startTickCount, SocketFlags.None);
                     // Any nonzero read ends the loop. The message is taken as complete after the
-                    // first chunk, even if fewer than size bytes arrived. A read of 0 bytes (the
-                    // peer closed) repeats until the timeout.
+                    // first chunk, even if fewer than size bytes arrived. A read of 0 bytes means
+                    // the peer closed.
                     if (startTickCount > 0)
                     {
                         startTickCount = size;
+                    }
+                    else
+                    {
+                        throw new Exception("Connection closed.");
                     }
                 }
                 catch (SocketException socketError)

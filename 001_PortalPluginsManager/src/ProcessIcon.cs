@@ -119,7 +119,6 @@ namespace PortalPluginsManager
         {
             StringBuilder sb = new StringBuilder("{");
             char[] parens = { '{', '}' };
-            char[] commachar = { ',' };
             char[] colonchar = { ':' };
             char[] squote = { '\'' };
             char[] dquote = { '\"' };

@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build PortalPluginsManager.slnx -nologo -v quiet
-out="$PWD/001_PortalPluginsManager/bin/Debug/net48"
+out="$PWD/PortalPluginsManager/bin/Debug/net48"
 gcc -shared -fPIC -o "$out/libkernel32.so" stubs/native/kernel32.c -ldl
 gcc -shared -fPIC -o "$out/libiphlpapi.so" stubs/native/iphlpapi.c
 gcc -shared -fPIC -o "$out/libttyshim.so" stubs/native/ttyshim.c -ldl

@@ -8,7 +8,7 @@ if [ -z "$DISPLAY" ]; then
 fi
 [ -z "$PPM_OWN_DISPLAY" ] || ! command -v trayer >/dev/null || trayer --edge top --align right --widthtype request --height 24 &
 root="$(cd "$(dirname "$0")" && pwd)"
-cd "$root/001_PortalPluginsManager/bin/Debug/net48"
+cd "$root/PortalPluginsManager/bin/Debug/net48"
 export MONO_CONFIG="$PWD/mono.config" USERPROFILE="${USERPROFILE:-$HOME}"
 # A second start leaves the first one's tag reader alone.
 if [ ! -e COM3 ]; then

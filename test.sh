@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")"
 ./build.sh
-bin="$PWD/001_PortalPluginsManager/bin/Debug/net48"
+bin="$PWD/PortalPluginsManager/bin/Debug/net48"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 status=0
 MONO_CONFIG="$bin/mono.config" LD_PRELOAD="$bin/libttyshim.so" xvfb-run -a \

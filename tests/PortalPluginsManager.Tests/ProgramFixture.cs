@@ -19,7 +19,7 @@ namespace PortalPluginsManager.Tests
     public class ProgramFixture : IDisposable
     {
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
-        public static readonly string ProgramFolder = Path.Combine(Root, "001_PortalPluginsManager", "bin", "Debug", "net48");
+        public static readonly string ProgramFolder = Path.Combine(Root, "PortalPluginsManager", "bin", "Debug", "net48");
         public const string LowTag = "1234567";
         public const string HighTag = "987654321";
 

@@ -110,7 +110,7 @@ namespace PortalPluginsManager.HID
             HidUtils.DebugPrintBuffer(receiveBuffer, receiveBufferLen, DateTime.Now.ToString() + " - [< INIT] ");
 
             //1)Check the status code from the incoming data.
-            if ((receiveBufferLen > 2) && ((int)receiveBuffer[receiveBufferLen - 2] == 0x90) && receiveBuffer[receiveBufferLen - 1] == 0x00)
+            if ((receiveBufferLen > 2) && (receiveBuffer[receiveBufferLen - 2] == 0x90) && receiveBuffer[receiveBufferLen - 1] == 0x00)
             {
                 // continue with sequence
                 Array.Copy(receiveBuffer, localBuffer, receiveBufferLen);

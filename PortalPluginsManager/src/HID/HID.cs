@@ -331,7 +331,7 @@ namespace PortalPluginsManager.HID
             byte[] complement = new byte[8];
             for (int i = 0; i < 8; i++)
             {
-                complement[i] = (byte)(~((int)uid[i]));
+                complement[i] = (byte)~uid[i];
             }
 
             byte[] data = new byte[16];
@@ -481,7 +481,7 @@ namespace PortalPluginsManager.HID
                 Array.Copy(cmci, cmac2, cmci.Length);
                 for (int i = 0; i < 16; i++)
                 {
-                    cmac2[i] = (byte)(~((int)cmac2[i]));
+                    cmac2[i] = (byte)~cmac2[i];
                 }
                 byte[] resp2 = a.CreateDecryptor(this.senc, cmac2).TransformFinalBlock(input, 0, input.Length - 16);
                 int end = resp2.Length - 1;
@@ -527,7 +527,7 @@ namespace PortalPluginsManager.HID
             Array.Copy(rmacmi, r, rmacmi.Length);
             for (int i = 0; i < 16; i++)
             {
-                r[i] = (byte)(~(int)r[i]);
+                r[i] = (byte)~r[i];
             }
             byte[] resp = a.CreateEncryptor(this.senc, r).TransformFinalBlock(input, 0, input.Length);
             // Stored so the Unwrap of the reader's reply verifies against a MAC chained from this

@@ -36,8 +36,8 @@ namespace PortalPluginsManager.HID
             bool transceiveStatus = General.SecureTransceive(hsc, rdr, commandKeyStr2, receiveBuffer, ref receiveBufferLen, false);
             // The reply ends with two status words: the outer one from the secure layer and the
             // inner one from the command. Both must be 9000.
-            int sw1 = (int)receiveBuffer[receiveBufferLen - 2] * 256 + (int)receiveBuffer[receiveBufferLen - 1];
-            int sw2 = receiveBufferLen < 4 ? 0 : (int)receiveBuffer[receiveBufferLen - 4] * 256 + (int)receiveBuffer[receiveBufferLen - 3];
+            int sw1 = receiveBuffer[receiveBufferLen - 2] * 256 + receiveBuffer[receiveBufferLen - 1];
+            int sw2 = receiveBufferLen < 4 ? 0 : receiveBuffer[receiveBufferLen - 4] * 256 + receiveBuffer[receiveBufferLen - 3];
 
             if (sw1 == 0x9000 && sw2 == 0x9000 && transceiveStatus == true)
             {
@@ -75,7 +75,7 @@ namespace PortalPluginsManager.HID
 
             bool result = General.SecureTransceive(hsc, rdr, dataStr, receiveBuffer, ref receiveBufferLen, false);
 
-            int sw1 = (int)receiveBuffer[receiveBufferLen - 2] * 256 + (int)receiveBuffer[receiveBufferLen - 1];
+            int sw1 = receiveBuffer[receiveBufferLen - 2] * 256 + receiveBuffer[receiveBufferLen - 1];
 
             if (sw1 == 0x9000 && result == true)
             {
@@ -125,7 +125,7 @@ namespace PortalPluginsManager.HID
             string dataStr = changeKeysCommandStr + changeKeysCommandStr2 + changeKeysCommandStr3;
 
             bool result = General.SecureTransceive(hsc, rdr, dataStr, receiveBuffer, ref receiveBufferLen, false);
-            int sw1 = (int)receiveBuffer[receiveBufferLen - 2] * 256 + (int)receiveBuffer[receiveBufferLen - 1];
+            int sw1 = receiveBuffer[receiveBufferLen - 2] * 256 + receiveBuffer[receiveBufferLen - 1];
 
             if (sw1 == 0x9000 && result == true)
             {
@@ -170,7 +170,7 @@ namespace PortalPluginsManager.HID
             string authenticate1StrCommand2 = "8103" + keyPos;
             string dataStr = authenticate1StrCommand + authenticate1StrCommand2;
             bool result = General.SecureTransceive(hsc, rdr, dataStr, receiveBuffer, ref receiveBufferLen, false);
-            int sw1 = (int)receiveBuffer[receiveBufferLen - 2] * 256 + (int)receiveBuffer[receiveBufferLen - 1];
+            int sw1 = receiveBuffer[receiveBufferLen - 2] * 256 + receiveBuffer[receiveBufferLen - 1];
 
             if (sw1 == 0x9000 && result == true)
             {

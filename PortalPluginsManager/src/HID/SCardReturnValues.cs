@@ -5,7 +5,7 @@ namespace PortalPluginsManager.HID
     /// </summary>
     public enum SCardReturnValues : uint
     {
-        SCARD_E_NO_READERS_AVAILABLE = (uint)0x8010002e,
+        SCARD_E_NO_READERS_AVAILABLE = 0x8010002e,
         SCARD_S_SUCCESS = 0
     }
 }

@@ -713,8 +713,8 @@ namespace PortalPluginsManager.HID
             {
                 // The service was stopped, try again with direct
                 // access and no protocol.
-                nMode = (uint)WinSCard.SCARD_SHARE_DIRECT;
-                nProtocol = (uint)WinSCard.SCARD_PROTOCOL_UNDEFINED;
+                nMode = WinSCard.SCARD_SHARE_DIRECT;
+                nProtocol = WinSCard.SCARD_PROTOCOL_UNDEFINED;
 
                 err = WinSCard.SCardConnect(Context, sReader, nMode, nProtocol, out m_hCard, out m_dwActiveProtocol);
             }
@@ -1229,7 +1229,7 @@ namespace PortalPluginsManager.HID
             // Try to Release the Reader:
             Console.WriteLine("Disconnecting card..");
             // The SCardState call below uses the released handle, and its result is only logged.
-            uint result = WinSCard.SCardDisconnect(m_hCard, (uint)WinSCard.SCARD_RESET_CARD);
+            uint result = WinSCard.SCardDisconnect(m_hCard, WinSCard.SCARD_RESET_CARD);
             Console.WriteLine("Card disconnected: {0}", result);
 
             // Try to find out if we still have a Card:

@@ -121,48 +121,47 @@ namespace PortalPluginsManager
             char[] parens = { '{', '}' };
             char[] colonchar = { ':' };
             char[] squote = { '\'' };
-            char[] dquote = { '\"' };
 
-            message = message.TrimStart(new char[0]);
-            message = message.TrimEnd(new char[0]);
+            message = message.TrimStart();
+            message = message.TrimEnd();
 
             string[] msgarry = message.Split(parens, StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < msgarry.Count<string>(); i++)
+            for (int i = 0; i < msgarry.Length; i++)
             {
                 // A comma or colon inside a quoted value belongs to the value.
-                string[] msgarry2 = Regex.Split(msgarry[i], ",(?=(?:[^'\"]|'[^']*'|\"[^\"]*\")*$)");
-                for (int j = 0; j < msgarry2.Count<string>(); j++)
+                string[] pairs = Regex.Split(msgarry[i], ",(?=(?:[^'\"]|'[^']*'|\"[^\"]*\")*$)");
+                for (int j = 0; j < pairs.Length; j++)
                 {
-                    string[] msgarry3 = msgarry2[j].Split(colonchar, 2, StringSplitOptions.None);
-                    for (int n = 0; n < msgarry3.Count<string>(); n++)
+                    string[] keyAndValue = pairs[j].Split(colonchar, 2, StringSplitOptions.None);
+                    for (int n = 0; n < keyAndValue.Length; n++)
                     {
-                        if ((msgarry3[n].TrimStart(new char[0])).StartsWith("'"))
+                        if (keyAndValue[n].TrimStart().StartsWith("'"))
                         {
                             //if message element starts with '
                             if (n == 0)
                             {
                                 //if it's one of the first part of the split it should not contain content
                                 //append key with quotes, and remove the '
-                                sb.Append(msgarry3[n].TrimStart(new char[0]).Replace("'", "\"").TrimEnd(new char[0]) + ":");
+                                sb.Append(keyAndValue[n].TrimStart().Replace("'", "\"").TrimEnd() + ":");
                             }
                             else if (n == 1)
                             {
                                 //otherwise, it should be value
-                                string key = "\"" + msgarry3[n].TrimStart(new char[0]).Remove(0, 1).TrimEnd(new char[0]).TrimEnd(squote) + "\"";
-                                sb.Append(key + ",");
+                                string value = "\"" + keyAndValue[n].TrimStart().Remove(0, 1).TrimEnd().TrimEnd(squote) + "\"";
+                                sb.Append(value + ",");
                             }
                         }
-                        else if ((msgarry3[n].TrimStart(new char[0])).StartsWith("\""))
+                        else if (keyAndValue[n].TrimStart().StartsWith("\""))
                         {
                             //if message element starts with "
                             if (n == 0)
                             {
                                 //if it's one of the first part of the split it should not contain content
-                                sb.Append(msgarry3[n].TrimStart(new char[0]).TrimEnd(new char[0]) + ":");
+                                sb.Append(keyAndValue[n].TrimStart().TrimEnd() + ":");
                             }
                             else if (n == 1)
                             {
-                                sb.Append(msgarry3[n] + ",");
+                                sb.Append(keyAndValue[n] + ",");
                             }
                         }
                         else
@@ -171,11 +170,11 @@ namespace PortalPluginsManager
                             if (n == 0)
                             {
                                 //if it's one of the first part of the split it should not contain content
-                                sb.Append(msgarry3[n].TrimStart(new char[0]).TrimEnd(new char[0]) + ":");
+                                sb.Append(keyAndValue[n].TrimStart().TrimEnd() + ":");
                             }
                             else if (n == 1)
                             {
-                                sb.Append(msgarry3[n] + ",");
+                                sb.Append(keyAndValue[n] + ",");
                             }
                         }
                     }

@@ -109,7 +109,7 @@ namespace PortalPluginsManager
             requiredQuality.Value = minQualityTrackBar.Value;
             m_quality = minQualityTrackBar.Value;
 
-            if (!GetGetCurrentScanner(out m_Scanner))
+            if (!GetCurrentScanner(out m_Scanner))
                 return;
 
             // m_Scanner is only assigned here, after a scanner was found.
@@ -296,7 +296,7 @@ namespace PortalPluginsManager
             Cursor.Current = Cursor;
         }
 
-        private bool GetGetCurrentScanner(out UFScanner Scanner)
+        private bool GetCurrentScanner(out UFScanner Scanner)
         {
             int scannerCount = m_ScannerManager.Scanners.Count;
             // Always the scanner at index 0. Other attached scanners are ignored.
@@ -307,13 +307,13 @@ namespace PortalPluginsManager
                 if (Scanner != null)
                 {
                     PluginHelpers.LogException(DateTime.Now.ToString(),
-                        "GetGetCurrentScanner() success, scanners found = " + scannerCount.ToString() + ", Serial = " +
+                        "GetCurrentScanner() success, scanners found = " + scannerCount.ToString() + ", Serial = " +
                         Scanner.Serial.ToString(), System.Diagnostics.EventLogEntryType.Information);
                     return true;
                 }
             }
             PluginHelpers.LogException(DateTime.Now.ToString(),
-                "GetGetCurrentScanner() failed, scanners found = " + scannerCount.ToString(),
+                "GetCurrentScanner() failed, scanners found = " + scannerCount.ToString(),
                 System.Diagnostics.EventLogEntryType.Information);
             return false;
         }

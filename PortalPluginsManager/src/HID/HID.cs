@@ -88,7 +88,6 @@ namespace PortalPluginsManager.HID
                     // Generate the client cryptogram (proof that we know the key) and also the client authentication data
                     ComputeClientAuthenticationData();
 
-                    string dataId = HexEncoding.BytesToHexString(secureChannel_ID);
                     string dataC = HexEncoding.BytesToHexString(clientCryptogram);
                     string dataCm = HexEncoding.BytesToHexString(cmac);
 
@@ -123,7 +122,6 @@ namespace PortalPluginsManager.HID
             if (hexByteArray[0] == 0x9D)
             {
                 // Get rMAC
-                String rmac_test = HexEncoding.BytesToHexString(hexByteArray, 2, 16);
                 Array.ConstrainedCopy(hexByteArray, 2, rmac, 0, 16);
 
                 // Check MAC of zero length is equal to rMAC

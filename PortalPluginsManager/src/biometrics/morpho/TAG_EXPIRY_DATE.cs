@@ -23,9 +23,9 @@ namespace PortalPluginsManager.biometrics.morpho
                 {
                     // The date text itself is encoded, not the numbers it spells, and is capped at
                     // 24 bytes.
-                    string tagExpityDate_HEX = HexEncoding.AsciiStringToHexString(EXPIRY_DATE);
+                    string tagExpiryDate_HEX = HexEncoding.AsciiStringToHexString(EXPIRY_DATE);
 
-                    byte[] tagExpiryDate_bytes = HexEncoding.stringToBytes(tagExpityDate_HEX);
+                    byte[] tagExpiryDate_bytes = HexEncoding.stringToBytes(tagExpiryDate_HEX);
 
                     if (tagExpiryDate_bytes.Length > maxLength)
                     {
@@ -71,8 +71,6 @@ namespace PortalPluginsManager.biometrics.morpho
         {
             bool res = false;
             DateTime vCurDateTime = DateTime.UtcNow;
-
-            string txt = dateValue.Substring(0, 4);
 
             int vYear = int.Parse(dateValue.Substring(0, 4), NumberStyles.HexNumber);
             int vMonth = int.Parse(dateValue.Substring(4, 4), NumberStyles.HexNumber);

@@ -428,18 +428,18 @@ namespace PortalPluginsManager.HID
             int RecvBuffLen = 255;
 
             WinSCard.SCARD_IO_REQUEST pioSendRequest = new WinSCard.SCARD_IO_REQUEST();
-            pioSendRequest.dwProtocol = 2;
+            pioSendRequest.dwProtocol = (int)SCardProtocolIdentifiers.T1;
             pioSendRequest.cbPciLength = 8;
 
             WinSCard.SCARD_IO_REQUEST recvOut = new WinSCard.SCARD_IO_REQUEST();
             recvOut.cbPciLength = 8;
-            recvOut.dwProtocol = 2;
+            recvOut.dwProtocol = (int)SCardProtocolIdentifiers.T1;
 
             // GET DATA (FF CA 00 00 00) returns the card's UID followed by a two-byte status word.
-            // The request uses protocol 2 with an 8-byte PCI header.
+            // The request uses protocol T1 with an 8-byte PCI header.
             uint rv = WinSCard.SCardTransmit(m_hCard, pioSendRequest, SendBuff, SendBuffLen, recvOut, RecvBuff, ref RecvBuffLen);
 
-            if (rv == 0)
+            if (rv == (uint)SCStatusCodes.SCARD_S_SUCCESS)
             {
                 // Both status bytes must read 90 00.
                 if (RecvBuff[RecvBuffLen - 2] == 0x90 && RecvBuff[RecvBuffLen - 1] == 0x00)
@@ -486,16 +486,16 @@ namespace PortalPluginsManager.HID
             int RecvBuffLen = 255;
 
             WinSCard.SCARD_IO_REQUEST pioSendRequest = new WinSCard.SCARD_IO_REQUEST();
-            pioSendRequest.dwProtocol = 2;
+            pioSendRequest.dwProtocol = (int)SCardProtocolIdentifiers.T1;
             pioSendRequest.cbPciLength = 8;
 
             WinSCard.SCARD_IO_REQUEST recvOut = new WinSCard.SCARD_IO_REQUEST();
             recvOut.cbPciLength = 8;
-            recvOut.dwProtocol = 2;
+            recvOut.dwProtocol = (int)SCardProtocolIdentifiers.T1;
 
             uint rv = WinSCard.SCardTransmit(m_hCard, pioSendRequest, SendBuff, SendBuffLen, recvOut, RecvBuff, ref RecvBuffLen);
 
-            if (rv == 0)
+            if (rv == (uint)SCStatusCodes.SCARD_S_SUCCESS)
             {
                 if (RecvBuff[RecvBuffLen - 2] == 0x90 && RecvBuff[RecvBuffLen - 1] == 0x00)
                 {
@@ -536,16 +536,16 @@ namespace PortalPluginsManager.HID
             int RecvBuffLen = 255;
 
             WinSCard.SCARD_IO_REQUEST pioSendRequest = new WinSCard.SCARD_IO_REQUEST();
-            pioSendRequest.dwProtocol = 2;
+            pioSendRequest.dwProtocol = (int)SCardProtocolIdentifiers.T1;
             pioSendRequest.cbPciLength = 8;
 
             WinSCard.SCARD_IO_REQUEST recvOut = new WinSCard.SCARD_IO_REQUEST();
             recvOut.cbPciLength = 8;
-            recvOut.dwProtocol = 2;
+            recvOut.dwProtocol = (int)SCardProtocolIdentifiers.T1;
 
             uint rv = WinSCard.SCardTransmit(m_hCard, pioSendRequest, SendBuff, SendBuffLen, recvOut, RecvBuff, ref RecvBuffLen);
 
-            if (rv == 0)
+            if (rv == (uint)SCStatusCodes.SCARD_S_SUCCESS)
             {
                 if (RecvBuff[RecvBuffLen - 2] == 0x90 && RecvBuff[RecvBuffLen - 1] == 0x00)
                 {
@@ -1102,14 +1102,14 @@ namespace PortalPluginsManager.HID
         {
 
             SCARD_IO_REQUEST pioSendPci = new SCARD_IO_REQUEST();
-            pioSendPci.dwProtocol = 2;
+            pioSendPci.dwProtocol = (int)SCardProtocolIdentifiers.T1;
             pioSendPci.cbPciLength = 8;
 
 
             // Retrieve the byte array of received data.
             SCARD_IO_REQUEST pioRecvPci = new SCARD_IO_REQUEST();
             pioRecvPci.cbPciLength = 8;
-            pioRecvPci.dwProtocol = 2;
+            pioRecvPci.dwProtocol = (int)SCardProtocolIdentifiers.T1;
 
             receiveBufferLen = receiveBuffer.Length;
             // The native buffers are passed as references to their first element, so both arrays
@@ -1117,7 +1117,7 @@ namespace PortalPluginsManager.HID
             // before each call; the driver overwrites it with the actual response length, status
             // word included.
             int rv = SCardTransmit(this.m_hCard, ref pioSendPci, ref sendBuffer[0], sendBufferLen, ref pioRecvPci, ref receiveBuffer[0], ref receiveBufferLen);
-            if (rv != 0)
+            if (rv != (uint)SCStatusCodes.SCARD_S_SUCCESS)
             {
                 Console.WriteLine("ERROR: SCardTransmit() RV=0x{0:X4}", rv);
                 receiveBufferLen = 0;
@@ -1186,15 +1186,15 @@ namespace PortalPluginsManager.HID
             int RecvBuffLen = 255;
 
             WinSCard.SCARD_IO_REQUEST pioSendRequest = new WinSCard.SCARD_IO_REQUEST();
-            pioSendRequest.dwProtocol = 2;
+            pioSendRequest.dwProtocol = (int)SCardProtocolIdentifiers.T1;
             pioSendRequest.cbPciLength = 8;
 
             WinSCard.SCARD_IO_REQUEST recvOut = new WinSCard.SCARD_IO_REQUEST();
             recvOut.cbPciLength = 8;
-            recvOut.dwProtocol = 2;
+            recvOut.dwProtocol = (int)SCardProtocolIdentifiers.T1;
 
             uint rv = WinSCard.SCardTransmit(m_hCard, pioSendRequest, SendBuff, SendBuffLen, recvOut, RecvBuff, ref RecvBuffLen);
-            if (rv == 0)
+            if (rv == (uint)SCStatusCodes.SCARD_S_SUCCESS)
             {
                 if (RecvBuff[RecvBuffLen - 2] == 0x90 && RecvBuff[RecvBuffLen - 1] == 0x00)
                 {

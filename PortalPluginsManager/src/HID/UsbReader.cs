@@ -59,12 +59,12 @@ namespace PortalPluginsManager.HID
             hCard = IntPtr.Zero;
             protocol = 0;
 
-            // Protocol 2 with an 8-byte PCI header is what SCardTransmit is given for both
+            // Protocol T1 with an 8-byte PCI header is what SCardTransmit is given for both
             // directions. cbPciLength is the size of the two int fields.
-            sioreq.dwProtocol = 2;
+            sioreq.dwProtocol = (int)SCardProtocolIdentifiers.T1;
             sioreq.cbPciLength = 8;
             rioreq.cbPciLength = 8;
-            rioreq.dwProtocol = 2;
+            rioreq.dwProtocol = (int)SCardProtocolIdentifiers.T1;
 
             sendBuffer = new byte[BUFFER_SIZE];
             receiveBuffer = new byte[BUFFER_SIZE];
@@ -84,11 +84,11 @@ namespace PortalPluginsManager.HID
             if (readerConnected == true) { DisconnectCard(); }
 
             retval = WinSCard.SCardConnect(hContext, readerName, 
-                                                                2, 
-                                                                2, 
+                                                                (uint)SCardAccessMode.Shared, 
+                                                                (uint)SCardProtocolIdentifiers.T1, 
                                                                 out hCard, out protocol);
 
-            if (retval != 0) 
+            if (retval != (uint)SCStatusCodes.SCARD_S_SUCCESS)
             {
                 Console.WriteLine("ERROR: ConnectShare(): No reader/card found... {0:X8}", retval);
                 return false;
@@ -154,7 +154,7 @@ namespace PortalPluginsManager.HID
         public bool DisconnectCard()
         {
             Console.WriteLine("Disconnecting card..");
-            retval = WinSCard.SCardDisconnect(hCard, 2);
+            retval = WinSCard.SCardDisconnect(hCard, (uint)SCardDisposition.UnpowerCard);
             Console.WriteLine("Card disconnected: {0}", retval);
             readerConnected = false;
             return true;

@@ -20,7 +20,7 @@ namespace PortalPluginsManager.biometrics
             StringBuilder builder = new StringBuilder();
             builder.Append("----------|\n");
             builder.Append(getCommandName(ilv.identifier[0]) + "\n");
-            builder.Append(" L  : " + TLV.parseIntBigEndian(ilv.length) + "\n");
+            builder.Append(" L  : " + TLV.parseIntLittleEndian(ilv.length) + "\n");
             builder.Append(" Vb : " + HexEncoding.ByteArrayToString(ilv.value) + "\n");
 
             ilv.setMessage(builder.ToString());
@@ -44,8 +44,7 @@ namespace PortalPluginsManager.biometrics
         public static DecodedILV parseILV(byte[] input)
         {
             int readerIndex = 0;
-            BigInteger stepCount = 0;
-            stepCount = 1;
+            BigInteger stepCount = 1;
             byte[] identifier = new byte[(int)stepCount];
             Buffer.BlockCopy(input, readerIndex, identifier, 0, (int)stepCount);
             readerIndex += (int)stepCount;
@@ -54,7 +53,7 @@ namespace PortalPluginsManager.biometrics
             byte[] length = new byte[(int)stepCount];
             Buffer.BlockCopy(input, readerIndex, length, 0, (int)stepCount);
             readerIndex += (int)stepCount;
-            stepCount = TLV.parseIntBigEndian(length);
+            stepCount = TLV.parseIntLittleEndian(length);
             // This only logs. When the declared length exceeds what remains, the copy below throws
             // rather than returning a short value.
             if (stepCount > (input.Length - readerIndex))

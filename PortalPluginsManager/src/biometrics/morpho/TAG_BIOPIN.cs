@@ -36,7 +36,7 @@ namespace PortalPluginsManager.biometrics.morpho
                 tagBIOPIN_bytesHex += code.ToString("X2");
             }
 
-            tagBIOPIN = TAG_BIOPIN.TAG_BIOPIN_TLV + TLV.formatLengthBigEndian(tagBIOPIN_bytes.Length) + tagBIOPIN_bytesHex;
+            tagBIOPIN = TAG_BIOPIN.TAG_BIOPIN_TLV + TLV.formatLengthLittleEndian(tagBIOPIN_bytes.Length) + tagBIOPIN_bytesHex;
 
             return tagBIOPIN;
         }

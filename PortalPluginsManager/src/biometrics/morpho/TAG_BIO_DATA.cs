@@ -28,7 +28,7 @@ namespace PortalPluginsManager.biometrics.morpho
 
             // The outer length also covers the nested header. For a 170-byte template it is 173,
             // because the "02" tag and its length field add 3.
-            tagBioData = TAG_BIO_DATA_TLV + TLV.formatLengthBigEndian(convertedAndCompressedTemplateBytes.Length + 3) + "02" + TLV.formatLengthBigEndian(convertedAndCompressedTemplateBytes.Length) + tagBioDataBytesHex;
+            tagBioData = TAG_BIO_DATA_TLV + TLV.formatLengthLittleEndian(convertedAndCompressedTemplateBytes.Length + 3) + "02" + TLV.formatLengthLittleEndian(convertedAndCompressedTemplateBytes.Length) + tagBioDataBytesHex;
 
             return tagBioData;
         }

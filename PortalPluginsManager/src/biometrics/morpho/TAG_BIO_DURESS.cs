@@ -32,7 +32,7 @@ namespace PortalPluginsManager.biometrics.morpho
 
             // Same nested layout as tag 08: the outer length is the template length plus 3 for the
             // "02" header.
-            tagBioDataDuress = TAG_BIO_DATA_DURESS_TLV + TLV.formatLengthBigEndian(TemplateBytes.Length + 3) + "02" + TLV.formatLengthBigEndian(TemplateBytes.Length) + tagBioDataDuressBytesHex;
+            tagBioDataDuress = TAG_BIO_DATA_DURESS_TLV + TLV.formatLengthLittleEndian(TemplateBytes.Length + 3) + "02" + TLV.formatLengthLittleEndian(TemplateBytes.Length) + tagBioDataDuressBytesHex;
 
             return tagBioDataDuress;
         }

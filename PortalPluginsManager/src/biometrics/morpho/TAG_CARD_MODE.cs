@@ -7,7 +7,7 @@ namespace PortalPluginsManager.biometrics.morpho
         public static string GetTAG_CARD_MODE(TLV_TAG_CARD_MODE CARD_MODE)
         {
             // The enum value becomes two decimal digits read as one hex byte, so 12 gives 0x12.
-            string tagCardMode = TAG_CARD_MODE_TLV + TLV.formatLengthBigEndian(1) + ((int)CARD_MODE).ToString("00");
+            string tagCardMode = TAG_CARD_MODE_TLV + TLV.formatLengthLittleEndian(1) + ((int)CARD_MODE).ToString("00");
 
             return tagCardMode;
         }

@@ -39,7 +39,7 @@ namespace PortalPluginsManager.biometrics.morpho
                         tagExpiryDate_bytesHex += code.ToString("X2");
                     }
 
-                    tagExpiryDate = TAG_EXPIRY_DATE_TLV + TLV.formatLengthBigEndian(tagExpiryDate_bytes.Length) + tagExpiryDate_bytesHex;
+                    tagExpiryDate = TAG_EXPIRY_DATE_TLV + TLV.formatLengthLittleEndian(tagExpiryDate_bytes.Length) + tagExpiryDate_bytesHex;
                 }
                 else
                 {
@@ -57,7 +57,7 @@ namespace PortalPluginsManager.biometrics.morpho
         public static string GetNoTAG_EXPIRY_DATE()
         {
             // 24 hex zeros make 12 bytes, which matches the declared length of 12.
-            string tagExpiryDate_none = TAG_EXPIRY_DATE_TLV + TLV.formatLengthBigEndian(12) + "000000000000000000000000";
+            string tagExpiryDate_none = TAG_EXPIRY_DATE_TLV + TLV.formatLengthLittleEndian(12) + "000000000000000000000000";
 
             return tagExpiryDate_none;
         }

@@ -34,7 +34,7 @@ namespace PortalPluginsManager.biometrics.morpho
                 tagIDBytesHex += code.ToString("X2");
             }
 
-            tagID = TAG_ID.TAG_ID_TLV + TLV.formatLengthBigEndian(tagID_Bytes.Length) + tagIDBytesHex;
+            tagID = TAG_ID.TAG_ID_TLV + TLV.formatLengthLittleEndian(tagID_Bytes.Length) + tagIDBytesHex;
 
             return tagID;
         }

@@ -30,7 +30,7 @@ namespace PortalPluginsManager.biometrics.morpho
                 name_Hex += code.ToString("X2");
             }
 
-            tagName = TAG_NAME_TLV + TLV.formatLengthBigEndian(nameBytes.Length) + name_Hex;
+            tagName = TAG_NAME_TLV + TLV.formatLengthLittleEndian(nameBytes.Length) + name_Hex;
 
             return tagName;
         }

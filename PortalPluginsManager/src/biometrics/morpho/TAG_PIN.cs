@@ -33,7 +33,7 @@ namespace PortalPluginsManager.biometrics.morpho
                 Int32 code = Convert.ToInt32(tagPIN_bytes[i]);
                 tagPIN_bytesHex += code.ToString("X2");
             }
-            tagPIN = TAG_PIN_TLV + TLV.formatLengthBigEndian(tagPIN_bytes.Length) + tagPIN_bytesHex;
+            tagPIN = TAG_PIN_TLV + TLV.formatLengthLittleEndian(tagPIN_bytes.Length) + tagPIN_bytesHex;
 
             return tagPIN;
         }

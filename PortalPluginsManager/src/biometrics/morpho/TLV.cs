@@ -48,7 +48,7 @@ namespace PortalPluginsManager.biometrics.morpho
         /// Pads to four hex digits, then swaps the two bytes, so 300 gives "012C" then "2C01". Only
         /// values up to 0xFFFF keep all their digits.
         /// </summary>
-        public static string formatLengthBigEndian(int Length)
+        public static string formatLengthLittleEndian(int Length)
         {
             string hexLength = Length.ToString("X2");
             while (hexLength.Length < 4)
@@ -64,10 +64,9 @@ namespace PortalPluginsManager.biometrics.morpho
         /// data[0] is the least significant byte, so {0x2C, 0x01} gives 300. Empty input gives
         /// zero; more than four bytes throws.
         /// </summary>
-        public static BigInteger parseIntBigEndian(byte[] data)
+        public static BigInteger parseIntLittleEndian(byte[] data)
         {
-            BigInteger result = new BigInteger();
-            result = 0;
+            BigInteger result = 0;
             int size = data.Length;
             if (size > 0)
                 result += data[0] & 0xff;
@@ -95,9 +94,8 @@ namespace PortalPluginsManager.biometrics.morpho
                 strBytes.Append(messageIn.Substring(i, 2) + " ");
             }
 
-            // An empty char array trims whitespace, dropping the final space so Split yields no
-            // empty entry.
-            string trimmed = strBytes.ToString().TrimEnd(new char[] { });
+            // TrimEnd drops the final space, so Split yields no empty entry.
+            string trimmed = strBytes.ToString().TrimEnd();
             if (trimmed == null || trimmed.Length == 0)
             {
                 return new byte[0];

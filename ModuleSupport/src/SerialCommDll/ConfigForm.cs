@@ -54,16 +54,16 @@ namespace  SerialCommDll
         /// </summary>
         public ConfigForm(string appName)
         {
-            bool disposing = false;
+            bool constructed = false;
             try
             {
                 this.configurationFileName = appName + ".tagreader.settings.xml";
                 this.init();
-                disposing = true;
+                constructed = true;
             }
             finally
             {
-                if (!(disposing))
+                if (!(constructed))
                 {
                     base.Dispose(true);
                 }
@@ -76,16 +76,16 @@ namespace  SerialCommDll
         /// </summary>
         public ConfigForm()
         {
-            bool disposing = false;
+            bool constructed = false;
             try
             {
                 this.configurationFileName = "tagreader.settings.xml";
                 this.init();
-                disposing = true;
+                constructed = true;
             }
             finally
             {
-                if (disposing == false)
+                if (constructed == false)
                 {
                     base.Dispose(true);
                 }
@@ -94,10 +94,9 @@ namespace  SerialCommDll
 
         private void disposeComponents()
         {
-            System.ComponentModel.IContainer container = this.components;
-            if (container != null)
+            if (this.components != null)
             {
-                container.Dispose();
+                this.components.Dispose();
             }
         }
 
@@ -108,11 +107,9 @@ namespace  SerialCommDll
         /// </summary>
         private void readSettings()
         {
-            bool readingHighTag;
+            bool readingHighTag = false;
             bool readingLowTag = false;
             bool readingRequestedtruncation = false;
-            readingLowTag = false;
-            readingHighTag = false;
 
             string configurationFilePath = System.IO.Path.Combine(System.Environment.GetEnvironmentVariable("USERPROFILE"),
                 this.configurationFileName);
@@ -135,7 +132,6 @@ namespace  SerialCommDll
                 {
                     string hightag_string;
                     string lowtag_string;
-                    int trunc_int;
 
                     // The flag is tested as well as the name because the Text node carries an
                     // empty name. Without the flag, the value after the opening tag would never
@@ -210,8 +206,7 @@ namespace  SerialCommDll
                                         // ReadContentAsInt throws on non-integer text, and a throw
                                         // leaves the reader unclosed. The value is stored as read,
                                         // with no range check here.
-                                        trunc_int = textReader.ReadContentAsInt();
-                                        this.selectedTruncationFormatIndex = trunc_int;
+                                        this.selectedTruncationFormatIndex = textReader.ReadContentAsInt();
 
                                         readingRequestedtruncation = false;
                                     }
@@ -678,9 +673,7 @@ namespace  SerialCommDll
         /// </summary>
         private unsafe void buttonTestSettings_Click(object sender, System.EventArgs e)
         {
-            string tagdata = null;
-
-            tagdata = new string(this.cmdReadTag());
+            string tagdata = new string(this.cmdReadTag());
             String[] tagsDetails = tagdata.Split(';');
 
             String[] tag1 = tagsDetails[0].Split(':');

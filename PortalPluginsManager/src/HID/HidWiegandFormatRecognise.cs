@@ -52,7 +52,7 @@ namespace PortalPluginsManager.HID
                 returnResult.Card_Number = sBinaryCardNumber.Substring(9, 16);
                 returnResult.DetectedCardType = CardBitLengthCheckEnum.H10301_26BIT;
             }
-            else if (cardBitType == CardBitLengthCheckEnum.H10302_37BIT || (cardBitType == CardBitLengthCheckEnum.H10302_37BIT))
+            else if (cardBitType == CardBitLengthCheckEnum.H10302_37BIT || cardBitType == CardBitLengthCheckEnum.H10302_H10304_37BIT)
             {
                 // If the bit string is too short for the 16+19 split, the catch returns everything
                 // except the first and last bits as the card number, with no facility code.

@@ -56,8 +56,8 @@ namespace PortalPluginsManager.HID
 
             // The response must match this template, where XX matches any byte; the two wildcard
             // bytes are the ones read out below.
-            string checkData2 = "30068001XX8101XX";
-            if (!HidUtils.responseCheckHex(sResponse, checkData2))
+            string checkData = "30068001XX8101XX";
+            if (!HidUtils.responseCheckHex(sResponse, checkData))
             {
                 Console.WriteLine("Algo Info error ...");
                 return false;
